@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using System.DirectoryServices;
+
+namespace Melravia.PureAccess.ADPod.Entity.ActiveDirectory
+{
+    /// <summary>
+    /// User found in a full sync together with its groups.
+    /// </summary>
+    public class FullSynchUser
+    {
+
+        private Dictionary<string, string> groups;
+        public SearchResult BaseUser { get; set; }
+        /// <summary>
+        /// Created on first read, so it is never null unless set to null.
+        /// </summary>
+        public Dictionary<string, string> Groups
+        {
+            get
+            {
+                if (groups == null)
+                    groups = new Dictionary<string, string>();
+                return groups;
+            }
+            set
+            {
+                groups = value;
+            }
+        }
+
+    }
+}
