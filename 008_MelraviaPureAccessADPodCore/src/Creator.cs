@@ -1,5 +1,6 @@
 #region directive
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Melravia.PureAccess.ADPod.Core.PureAccess;
 using Melravia.PureAccess.ADPod.Data;
 using Melravia.PureAccess.ADPod.Service.PureAccess;

@@ -2,7 +2,7 @@ using Melravia.PureAccess.ADPod.Common;
 using Melravia.PureAccess.ADPod.Data;
 using Melravia.PureAccess.ADPod.Service.PureAccess;
 using Melravia.PureAccess.ADPod.Service.Translation;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Melravia.PureAccess.ADPod.Service.Factories
 {

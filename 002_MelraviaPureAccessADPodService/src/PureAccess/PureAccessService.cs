@@ -1,6 +1,5 @@
 using RestSharp;
-using RestSharp.Deserializers;
-using RestSharp.Serializers;
+using RestSharp.Serialization.Json;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.DirectoryServices;
 using System.Linq;
 using Melravia.PureAccess.ADPod.Entity.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Entity.PureAccess;
-using Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
+using static Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
 using Melravia.PureAccess.ADPod.Service.ActiveDirectory;
  
 namespace Melravia.PureAccess.ADPod.Core.ActiveDirectory

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using Melravia.PureAccess.ADPod.Entity.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Entity.PureAccess;
-using Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
+using static Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
 
 namespace Melravia.PureAccess.ADPod.Core.ActiveDirectory
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Melravia.PureAccess.ADPod.Entity.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Entity.PureAccess;
-using Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
+using static Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
 using RestSharp;
 
 namespace Melravia.PureAccess.ADPod.Core.PureAccess

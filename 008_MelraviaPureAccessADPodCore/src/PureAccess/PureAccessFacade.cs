@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Melravia.PureAccess.ADPod.Entity.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Entity.PureAccess;
-using Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
+using static Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
 using Melravia.PureAccess.ADPod.Service.PureAccess;
 using RestSharp;
 
