@@ -34,6 +34,7 @@ namespace UIConsole
             // service.
             _resetEvent.WaitOne();
             LogUtil.Info("Shutting Down");
+            s.Stop();
         }
     }
 }

@@ -74,13 +74,11 @@ namespace System.DirectoryServices.AccountManagement
         public PrincipalSearchResult<Principal> FindAll()
         {
             var context = queryFilter.Context;
-            using (var ldap = new Ldap(context.Name, context.UserName, context.Password))
-            {
-                var principals = new List<Principal>();
-                foreach (var entry in ldap.Search(ldap.RootAttribute("defaultNamingContext"), Ldap.Subtree, queryFilter.Filter, null, 500))
-                    principals.Add(Principal.From(entry));
-                return new PrincipalSearchResult<Principal>(principals);
-            }
+            var ldap = Ldap.Open(context.Name, context.UserName, context.Password);
+            var principals = new List<Principal>();
+            foreach (var entry in ldap.Search(ldap.RootAttribute("defaultNamingContext"), Ldap.Subtree, queryFilter.Filter, null, 500))
+                principals.Add(Principal.From(entry));
+            return new PrincipalSearchResult<Principal>(principals);
         }
     }
 

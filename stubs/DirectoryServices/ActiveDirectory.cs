@@ -46,15 +46,13 @@ namespace System.DirectoryServices.ActiveDirectory
         /// <summary>Throws when the schema has no class of that name.</summary>
         public ActiveDirectorySchemaClass FindClass(string ldapDisplayName)
         {
-            using (var ldap = new Ldap(context.Name, context.Username, context.Password))
-            {
-                var names = new List<string>();
-                var schema = ldap.RootAttribute("schemaNamingContext");
-                if (Read(ldap, schema, ldapDisplayName) == null)
-                    throw new ArgumentException("The schema has no class " + ldapDisplayName);
-                Collect(ldap, schema, ldapDisplayName, new HashSet<string>(StringComparer.OrdinalIgnoreCase), names);
-                return new ActiveDirectorySchemaClass(names);
-            }
+            var ldap = Ldap.Open(context.Name, context.Username, context.Password);
+            var names = new List<string>();
+            var schema = ldap.RootAttribute("schemaNamingContext");
+            if (Read(ldap, schema, ldapDisplayName) == null)
+                throw new ArgumentException("The schema has no class " + ldapDisplayName);
+            Collect(ldap, schema, ldapDisplayName, new HashSet<string>(StringComparer.OrdinalIgnoreCase), names);
+            return new ActiveDirectorySchemaClass(names);
         }
 
         private static Entry Read(Ldap ldap, string schema, string className)

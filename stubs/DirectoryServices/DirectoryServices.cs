@@ -64,18 +64,16 @@ namespace System.DirectoryServices
 
         private List<SearchResult> Search(int sizeLimit)
         {
-            using (var ldap = new Ldap(searchRoot.Path, searchRoot.Username, searchRoot.Password))
+            var ldap = Ldap.Open(searchRoot.Path, searchRoot.Username, searchRoot.Password);
+            var baseDn = Ldap.PathBase(searchRoot.Path) ?? ldap.RootAttribute("defaultNamingContext");
+            var results = new List<SearchResult>();
+            foreach (var entry in ldap.Search(baseDn, Ldap.Subtree, Filter, null, PageSize))
             {
-                var baseDn = Ldap.PathBase(searchRoot.Path) ?? ldap.RootAttribute("defaultNamingContext");
-                var results = new List<SearchResult>();
-                foreach (var entry in ldap.Search(baseDn, Ldap.Subtree, Filter, null, PageSize))
-                {
-                    if (sizeLimit > 0 && results.Count == sizeLimit)
-                        break;
-                    results.Add(new SearchResult(entry));
-                }
-                return results;
+                if (sizeLimit > 0 && results.Count == sizeLimit)
+                    break;
+                results.Add(new SearchResult(entry));
             }
+            return results;
         }
 
         public void Dispose()

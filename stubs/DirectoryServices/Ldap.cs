@@ -30,21 +30,33 @@ namespace DirectoryServices.StandIn
         }
     }
 
-    /// <summary>A bound connection to one directory server.</summary>
-    internal class Ldap : IDisposable
+    /// <summary>
+    /// A bound connection to one directory server. Connections stay open for reuse, as Windows
+    /// caches them, since Novell's Disconnect races its reader thread, which then ends the process.
+    /// </summary>
+    internal class Ldap
     {
         public const int Base = LdapConnection.SCOPE_BASE;
         public const int Subtree = LdapConnection.SCOPE_SUB;
         private const string PagedResultsOid = "1.2.840.113556.1.4.319";
 
+        private static readonly Dictionary<string, Ldap> open = new Dictionary<string, Ldap>();
         // Attribute syntaxes by server, read once from its schema partition.
         private static readonly Dictionary<string, Dictionary<string, string>> syntaxes = new Dictionary<string, Dictionary<string, string>>();
 
         private readonly LdapConnection connection = new LdapConnection();
         private readonly string server;
+        private readonly string key;
+
+        private Ldap(string host, int port, string key)
+        {
+            server = host + ":" + port;
+            this.key = key;
+            connection.Connect(host, port);
+        }
 
         /// <summary>"host", "host:port" or "LDAP://host[:port][/base]"; the port defaults to 389.</summary>
-        public Ldap(string address, string username, string password)
+        public static Ldap Open(string address, string username, string password)
         {
             var host = address.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) ? address.Substring(7) : address;
             int slash = host.IndexOf('/');
@@ -57,9 +69,18 @@ namespace DirectoryServices.StandIn
                 port = int.Parse(host.Substring(colon + 1));
                 host = host.Substring(0, colon);
             }
-            server = host + ":" + port;
-            connection.Connect(host, port);
-            connection.Bind(LdapConnection.Ldap_V3, username ?? string.Empty, password ?? string.Empty);
+            var key = host + ":" + port + "|" + username + "|" + password;
+            lock (open)
+            {
+                Ldap ldap;
+                if (!open.TryGetValue(key, out ldap))
+                {
+                    ldap = new Ldap(host, port, key);
+                    ldap.connection.Bind(LdapConnection.Ldap_V3, username ?? string.Empty, password ?? string.Empty);
+                    open[key] = ldap;
+                }
+                return ldap;
+            }
         }
 
         /// <summary>The base DN a path names after the host, if any.</summary>
@@ -105,25 +126,35 @@ namespace DirectoryServices.StandIn
             constraints.BatchSize = 0;
             if (controls.Length > 0)
                 constraints.setControls(controls);
-            var results = connection.Search(baseDn, scope, filter, attributes, false, constraints);
             var entries = new List<Entry>();
-            while (results.hasMore())
+            try
             {
-                LdapEntry ldapEntry;
-                try
+                var results = connection.Search(baseDn, scope, filter, attributes, false, constraints);
+                while (results.hasMore())
                 {
-                    ldapEntry = results.next();
+                    LdapEntry ldapEntry;
+                    try
+                    {
+                        ldapEntry = results.next();
+                    }
+                    catch (LdapReferralException)
+                    {
+                        continue;
+                    }
+                    var entry = new Entry { DistinguishedName = ldapEntry.DN };
+                    foreach (LdapAttribute attribute in ldapEntry.getAttributeSet())
+                        entry.Attributes[attribute.Name] = Values(attribute);
+                    entries.Add(entry);
                 }
-                catch (LdapReferralException)
-                {
-                    continue;
-                }
-                var entry = new Entry { DistinguishedName = ldapEntry.DN };
-                foreach (LdapAttribute attribute in ldapEntry.getAttributeSet())
-                    entry.Attributes[attribute.Name] = Values(attribute);
-                entries.Add(entry);
+                responseControls = results.ResponseControls;
             }
-            responseControls = results.ResponseControls;
+            catch (Exception)
+            {
+                // The next call opens a new connection, in case this one has failed.
+                lock (open)
+                    open.Remove(key);
+                throw;
+            }
             return entries;
         }
 
@@ -167,11 +198,6 @@ namespace DirectoryServices.StandIn
         {
             foreach (Match match in Regex.Matches(filter, @"\(([A-Za-z0-9-]+)[:~<>]?[^()]*?="))
                 yield return match.Groups[1].Value;
-        }
-
-        public void Dispose()
-        {
-            connection.Disconnect();
         }
     }
 

@@ -67,8 +67,7 @@ namespace System.DirectoryServices.Protocols
 
         public void Bind()
         {
-            Dispose();
-            ldap = new Ldap(identifier.Address, Credential == null ? null : Credential.UserName, Credential == null ? null : Credential.Password);
+            ldap = Ldap.Open(identifier.Address, Credential == null ? null : Credential.UserName, Credential == null ? null : Credential.Password);
         }
 
         public DirectoryResponse SendRequest(DirectoryRequest request)
@@ -90,10 +89,9 @@ namespace System.DirectoryServices.Protocols
             return response;
         }
 
+        /// <summary>The connection stays open for reuse (see Ldap.cs).</summary>
         public void Dispose()
         {
-            if (ldap != null)
-                ldap.Dispose();
             ldap = null;
         }
     }
