@@ -186,7 +186,7 @@ namespace DirectoryServices.StandIn
                     // Filled before the search, so the schema's own values are read as strings.
                     syntaxes[server] = bySyntax;
                     var schema = RootAttribute("schemaNamingContext");
-                    foreach (var entry in Search(schema, Subtree, "(objectClass=attributeSchema)", new[] { "lDAPDisplayName", "attributeSyntax" }, 0))
+                    foreach (var entry in Search(schema, Subtree, "(objectClass=attributeSchema)", new[] { "lDAPDisplayName", "attributeSyntax" }, 500))
                         bySyntax[entry.First("lDAPDisplayName")] = entry.First("attributeSyntax");
                 }
                 return bySyntax;
