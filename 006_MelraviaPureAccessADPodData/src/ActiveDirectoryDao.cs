@@ -498,8 +498,9 @@ namespace Melravia.PureAccess.ADPod.Data
         }
 
         /// <summary>
-        /// The server is chosen in this order: an explicit IP, then the domain's DNS lookup. Only
-        /// the first resolved address is used. IPAddress.Parse throws on a malformed address.
+        /// The server is chosen in this order: an explicit IP, then the hostname's DNS lookup, then
+        /// the domain's. Only the first resolved address is used. IPAddress.Parse throws on a
+        /// malformed address.
         /// </summary>
         private PrincipalContext CreatePrincipalContext()
         {
@@ -514,7 +515,7 @@ namespace Melravia.PureAccess.ADPod.Data
             else if (!string.IsNullOrEmpty(localConfigDao.LocalConfig.ADHostname))
             {
                 LogUtil.Info("Get Directory Context by hostname: " + localConfigDao.LocalConfig.ADHostname);
-                serverIPs = Dns.GetHostAddresses(localConfigDao.LocalConfig.ADDomain);
+                serverIPs = Dns.GetHostAddresses(localConfigDao.LocalConfig.ADHostname);
             }
             else
             {
@@ -564,7 +565,7 @@ namespace Melravia.PureAccess.ADPod.Data
             else if (!string.IsNullOrEmpty(localConfigDao.LocalConfig.ADHostname))
             {
                 LogUtil.Info("Get Directory Context by hostname: " + localConfigDao.LocalConfig.ADHostname);
-                serverIPs = Dns.GetHostAddresses(localConfigDao.LocalConfig.ADDomain);
+                serverIPs = Dns.GetHostAddresses(localConfigDao.LocalConfig.ADHostname);
             }
             else
             {

@@ -192,6 +192,23 @@ namespace ADPod.Tests
         }
 
         [Fact]
+        public void DirectoryServerIsTakenFromTheIpAddressOrTheHostnameBeforeTheDomain()
+        {
+            Action<string, string> passes = (attribute, value) =>
+            {
+                Settings.Write("http://localhost:1", (pureAccess, activeDirectory) =>
+                {
+                    activeDirectory.SetAttributeValue("domain", "unknown.invalid");
+                    activeDirectory.SetAttributeValue(attribute, value);
+                });
+                var result = new Creator().Create<IActiveDirectoryFacade>().TestHostOrIpConnection();
+                Assert.True(result.Success, attribute + ": " + result.Message);
+            };
+            passes("ipAddress", "127.0.0.1");
+            passes("hostname", "example.test");
+        }
+
+        [Fact]
         public void GroupUsersAreFoundByGuidDirectlyOrThroughNestedGroups()
         {
             Settings.Write("http://localhost:1");
