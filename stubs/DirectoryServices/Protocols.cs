@@ -76,7 +76,7 @@ namespace System.DirectoryServices.Protocols
             if (ldap == null)
                 Bind();
             var attributes = search.Attributes.Length == 0 ? null : search.Attributes.Union(Ldap.FilterAttributes(search.Filter)).ToArray();
-            var controls = search.Controls.Select(control => new Novell.Directory.Ldap.LdapControl(control.Type, control.IsCritical, Ber.Signed(control.GetValue()))).ToArray();
+            var controls = search.Controls.Select(control => new LdapControl(control.Type, control.IsCritical, Ber.Signed(control.GetValue()))).ToArray();
             LdapControl[] responseControls;
             var entries = ldap.Search(search.DistinguishedName, (int)search.Scope, search.Filter, attributes, controls, out responseControls);
             var response = new SearchResponse();
