@@ -53,26 +53,22 @@ namespace System.DirectoryServices
 
         public SearchResult FindOne()
         {
-            var results = Search(1);
+            var results = Search();
             return results.Count > 0 ? results[0] : null;
         }
 
         public SearchResultCollection FindAll()
         {
-            return new SearchResultCollection(Search(0));
+            return new SearchResultCollection(Search());
         }
 
-        private List<SearchResult> Search(int sizeLimit)
+        private List<SearchResult> Search()
         {
             var ldap = Ldap.Open(searchRoot.Path, searchRoot.Username, searchRoot.Password);
             var baseDn = Ldap.PathBase(searchRoot.Path) ?? ldap.RootAttribute("defaultNamingContext");
             var results = new List<SearchResult>();
             foreach (var entry in ldap.Search(baseDn, Ldap.Subtree, Filter, null, PageSize))
-            {
-                if (sizeLimit > 0 && results.Count == sizeLimit)
-                    break;
                 results.Add(new SearchResult(entry));
-            }
             return results;
         }
 
