@@ -121,10 +121,7 @@ namespace Melravia.PureAccess.ADPod.Data
             PrincipalSearcher srch = new PrincipalSearcher(qbeGroup);
             try
             {
-                using (result = srch.FindAll())
-                {
-                    return result;
-                }
+                result = srch.FindAll();
             }
             catch (Exception ex)
             {
@@ -216,10 +213,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 // Throws, and so logs and returns null, when no group has that GUID.
                 var distinguishedName = group.Properties["distinguishedname"][0].ToString();
                 searcher.Filter = "(&(objectCategory=user)(memberOf=" + EscapeLdapFilterValue(distinguishedName) + "))";
-                using (result = searcher.FindAll())
-                {
-                    return result;
-                }
+                result = searcher.FindAll();
             }
             catch (Exception ex)
             {

@@ -17,11 +17,12 @@ namespace Melravia.PureAccess.ADPod.Data
 
 
         /// <summary>
-        /// This constructor leaves Security unset, yet InitializeConfig calls Security.Decode on
-        /// it.
+        /// Makes its own Security, as the container does, since InitializeConfig decodes the
+        /// passwords with it.
         /// </summary>
         public LocalConfigDao()
         {
+            Security = new Util.Security.Security(new System.Security.Cryptography.RijndaelManaged());
             LocalConfig = new LocalConfigEntity();
             InitializeConfig();
         }

@@ -441,10 +441,10 @@ namespace Melravia.PureAccess.ADPod.Data
         private bool IsResponseSuccess(IRestResponse response)
         {
             var isSuccess = false;
-            // A call counts as successful when there is no transport exception and the body does
-            // not contain the exact text "success":false. HTTP status codes are not checked, so a
-            // 401 or 500 with another body passes. A null Content would throw here.
-            if (response.ErrorException == null && !response.Content.Contains("\"success\":false"))
+            // A call counts as successful when there is no transport exception, the status is 2xx
+            // and the body does not contain the exact text "success":false. A null Content would
+            // throw here.
+            if (response.ErrorException == null && response.IsSuccessful && !response.Content.Contains("\"success\":false"))
                 isSuccess = true;
             return isSuccess;
 

@@ -99,8 +99,8 @@ namespace Melravia.PureAccess.ADPod.Core
         }
 
         /// <summary>
-        /// On failure the empty list made above is returned rather than null, but the facade itself
-        /// may still return null.
+        /// A failure is logged and thrown on, so that no run is booked; the facade itself may
+        /// still return null.
         /// </summary>
         IList<SynchUser> BuildUsersAndGroup()
         {
@@ -115,9 +115,8 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                // Only the inner exception is logged, which is null when the thrown exception has
-                // none.
-                LogUtil.Error("Failed to Build UsersAndGroups", ex.InnerException);
+                LogUtil.Error("Failed to Build UsersAndGroups", ex);
+                throw;
             }
 
             return usersAndGroups;
@@ -165,9 +164,9 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                // A failure part-way through keeps the groups already added; the partly filled
-                // list is still returned.
-                LogUtil.Error("Couldn't Process Groups For Users", ex.InnerException);
+                // A failure part-way through is thrown on, so the partly filled list is not sent.
+                LogUtil.Error("Couldn't Process Groups For Users", ex);
+                throw;
             }
             finally
             {
@@ -236,7 +235,7 @@ namespace Melravia.PureAccess.ADPod.Core
             }
             catch (Exception ex)
             {
-                LogUtil.Error("Couldn't Complete Full Sync", ex.InnerException);
+                LogUtil.Error("Couldn't Complete Full Sync", ex);
             }
             finally
             {

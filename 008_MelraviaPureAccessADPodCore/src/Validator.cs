@@ -57,9 +57,9 @@ namespace Melravia.PureAccess.ADPod.Core
             if(fieldMapping.Result.adFieldMapping.Count < 1) return false;
 
             // The name comparison ignores case, unlike FullSyncManager, which needs the exact
-            // strings "firstName" and "lastName"; a null PAField throws here.
-            bool firstNameMapped = fieldMapping.Result.adFieldMapping.Exists(mapping => mapping.PAField.ToUpper() == FIRST_NAME);
-            bool lastNameMapped = fieldMapping.Result.adFieldMapping.Exists(mapping => mapping.PAField.ToUpper() == LAST_NAME);
+            // strings "firstName" and "lastName"; a null entry or PAField counts as not mapped.
+            bool firstNameMapped = fieldMapping.Result.adFieldMapping.Exists(mapping => mapping?.PAField?.ToUpperInvariant() == FIRST_NAME);
+            bool lastNameMapped = fieldMapping.Result.adFieldMapping.Exists(mapping => mapping?.PAField?.ToUpperInvariant() == LAST_NAME);
 
             if(!firstNameMapped || !lastNameMapped) return false;
 

@@ -82,9 +82,10 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
+    /// <summary>As on Windows, a disposed result can no longer be read.</summary>
     public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
     {
-        private readonly List<T> principals;
+        private List<T> principals;
 
         internal PrincipalSearchResult(List<T> principals)
         {
@@ -93,7 +94,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public IEnumerator<T> GetEnumerator()
         {
-            return principals.GetEnumerator();
+            return (principals ?? throw new ObjectDisposedException(GetType().Name)).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -103,6 +104,7 @@ namespace System.DirectoryServices.AccountManagement
 
         public void Dispose()
         {
+            principals = null;
         }
     }
 }

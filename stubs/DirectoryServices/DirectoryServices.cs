@@ -87,9 +87,10 @@ namespace System.DirectoryServices
         public ResultPropertyCollection Properties { get; private set; }
     }
 
+    /// <summary>As on Windows, a disposed collection can no longer be read.</summary>
     public class SearchResultCollection : IEnumerable, IDisposable
     {
-        private readonly List<SearchResult> results;
+        private List<SearchResult> results;
 
         internal SearchResultCollection(List<SearchResult> results)
         {
@@ -98,16 +99,22 @@ namespace System.DirectoryServices
 
         public int Count
         {
-            get { return results.Count; }
+            get { return Results.Count; }
+        }
+
+        private List<SearchResult> Results
+        {
+            get { return results ?? throw new ObjectDisposedException(GetType().Name); }
         }
 
         public IEnumerator GetEnumerator()
         {
-            return results.GetEnumerator();
+            return Results.GetEnumerator();
         }
 
         public void Dispose()
         {
+            results = null;
         }
     }
 

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Melravia.PureAccess.ADPod.Core;
 using Melravia.PureAccess.ADPod.Core.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Core.PureAccess;
@@ -91,7 +96,7 @@ namespace ADPod.Tests
         }
 
         [Fact]
-        public void FullSyncWaitsForNamesGroupMappingsAndItsTime()
+        public void FullSyncWaitsForNamesGroupMappingsItsTimeAndAWorkingDirectory()
         {
             using (var server = new AccessServer(state => state.FieldsUpdate = false))
             {
@@ -114,6 +119,20 @@ namespace ADPod.Tests
                     fullSync.NextRunTime = DateTime.Now.AddSeconds(-1);
                     gate();
                     fullSync.RunInitial();
+                    Assert.Empty(server.State.Users);
+                }
+
+                var due = DateTime.Now.AddSeconds(-1);
+                // 1: the users of all mapped groups; 3: the second mapped group, once the first is done.
+                foreach (var failingQuery in new[] { 1, 3 })
+                {
+                    var directory = new FailingDirectory(creator.Create<IActiveDirectoryFacade>(), failingQuery);
+                    var failingSync = new FullSyncManager(creator.Create<IPureAccessFacade>(), directory, creator.Create<ILocalConfigDao>())
+                    {
+                        UserFieldMappings = poll.FieldMappings, GroupMapping = poll.GroupMappings, NextRunTime = due
+                    };
+                    failingSync.RunInitial();
+                    Assert.Equal(due, failingSync.NextRunTime);
                     Assert.Empty(server.State.Users);
                 }
             }
@@ -174,6 +193,42 @@ namespace ADPod.Tests
         }
 
         [Fact]
+        public void AnErrorStatusFailsTheCallWhateverItsBody()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = "http://localhost:" + ((IPEndPoint)port.LocalEndpoint).Port;
+            port.Stop();
+            var server = new HttpListener();
+            server.Prefixes.Add(url + "/");
+            server.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    var context = server.GetContext();
+                    context.Request.InputStream.CopyTo(Stream.Null);
+                    var version = context.Request.Url.AbsolutePath == "/version.jsp";
+                    context.Response.StatusCode = version ? 200 : 500;
+                    var body = Encoding.UTF8.GetBytes(version ? "<p>Version: 2.12</p>" : "<html>Internal Server Error</html>");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                Settings.Write(url);
+                var dao = new Creator().Create<IPureAccessDao>();
+                Assert.True(dao.UseBasicAuth);
+                Assert.Throws<Exception>(() => dao.GetTenant());
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void IncompleteLocalConfigurationOrAFailedDirectoryTestStopsTheService()
         {
             using (var server = new AccessServer())
@@ -219,6 +274,8 @@ namespace ADPod.Tests
             Assert.Equal(new[] { "alice", "bob" }, service.GetUsersFromGroup(staff, false).Select(UserName).OrderBy(n => n));
             Assert.Equal(new[] { "alice", "bob", "erin" }, service.GetUsersFromGroup(staff, true).Select(UserName).OrderBy(n => n));
             Assert.Null(service.GetUsersFromGroup(Guid.NewGuid().ToString(), false));
+            var searched = creator.Create<IActiveDirectoryDao>().GetUsersFromGroup(staff).Cast<System.DirectoryServices.SearchResult>();
+            Assert.Equal(new[] { "alice", "bob" }, searched.Select(r => r.Properties["sAMAccountName"][0].ToString()).OrderBy(n => n));
         }
 
         [Fact]
@@ -246,6 +303,33 @@ namespace ADPod.Tests
                     adFieldMapping = pairs.Select(p => new ADFieldMapping.AdFieldMapping { PAField = p[0], ADField = p[1] }).ToList()
                 }
             };
+        }
+
+        /// <summary>The directory, with its user query number failAt (counted from 1) failing.</summary>
+        private class FailingDirectory : IActiveDirectoryFacade
+        {
+            private readonly IActiveDirectoryFacade directory;
+            private readonly int failAt;
+            private int queries;
+
+            public FailingDirectory(IActiveDirectoryFacade directory, int failAt)
+            {
+                this.directory = directory;
+                this.failAt = failAt;
+            }
+
+            private IList<SynchUser> Query(Func<IList<SynchUser>> query) => ++queries == failAt ? throw new InvalidOperationException("directory unavailable") : query();
+
+            public IList<SynchUser> GetAllUsersFromMappedGroups(ADFieldMapping mapping, ADGroupMapping groupMapping, bool searchSubGroups) => Query(() => directory.GetAllUsersFromMappedGroups(mapping, groupMapping, searchSubGroups));
+            public IList<SynchUser> GetUsersFromGroup(string guid, bool searchSubGroups) => Query(() => directory.GetUsersFromGroup(guid, searchSubGroups));
+            public ADConnectionTestResult TestConnection() => throw new NotImplementedException();
+            public ADConnectionTestResult TestHostOrIpConnection() => throw new NotImplementedException();
+            public ADGroupsResult GetADGroupsResult(bool usePrincipalContext) => throw new NotImplementedException();
+            public PartialSynchResults GetChangesFromAD(ADFieldMapping fieldMapping, byte[] deltaSearchToken) => throw new NotImplementedException();
+            public IList<string> GetAllGroupSchemaAttributes() => throw new NotImplementedException();
+            public IList<string> GetADFields() => throw new NotImplementedException();
+            public IList<System.DirectoryServices.SearchResult> GetAllUsersForFullSync() => throw new NotImplementedException();
+            public IList<System.DirectoryServices.SearchResult> ExecuteLDAPQuery(string queryText) => throw new NotImplementedException();
         }
 
         /// <summary>Keeps the chunks sent to it: their items and their first-chunk or completion flag.</summary>
