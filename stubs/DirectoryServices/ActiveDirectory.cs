@@ -49,9 +49,8 @@ namespace System.DirectoryServices.ActiveDirectory
             var ldap = Ldap.Open(context.Name, context.Username, context.Password);
             var names = new List<string>();
             var schema = ldap.RootAttribute("schemaNamingContext");
-            if (Read(ldap, schema, ldapDisplayName) == null)
+            if (!Collect(ldap, schema, ldapDisplayName, new HashSet<string>(StringComparer.OrdinalIgnoreCase), names))
                 throw new ArgumentException("The schema has no class " + ldapDisplayName);
-            Collect(ldap, schema, ldapDisplayName, new HashSet<string>(StringComparer.OrdinalIgnoreCase), names);
             return new ActiveDirectorySchemaClass(names);
         }
 
@@ -63,15 +62,15 @@ namespace System.DirectoryServices.ActiveDirectory
 
         /// <summary>
         /// The mandatory and optional attributes of the class, of its superclasses and of its
-        /// auxiliary classes, each named once.
+        /// auxiliary classes, each named once. False when the schema has no such class.
         /// </summary>
-        private static void Collect(Ldap ldap, string schema, string className, HashSet<string> seenClasses, List<string> names)
+        private static bool Collect(Ldap ldap, string schema, string className, HashSet<string> seenClasses, List<string> names)
         {
             if (!seenClasses.Add(className))
-                return;
+                return true;
             var entry = Read(ldap, schema, className);
             if (entry == null)
-                return;
+                return false;
             foreach (var attributeList in new[] { "systemMustContain", "mustContain", "systemMayContain", "mayContain" })
                 foreach (var name in entry.All(attributeList))
                     if (!names.Contains(name))
@@ -79,6 +78,7 @@ namespace System.DirectoryServices.ActiveDirectory
             foreach (var related in new[] { "subClassOf", "systemAuxiliaryClass", "auxiliaryClass" })
                 foreach (var name in entry.All(related))
                     Collect(ldap, schema, name, seenClasses, names);
+            return true;
         }
     }
 

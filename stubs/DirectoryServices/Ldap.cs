@@ -58,10 +58,7 @@ namespace DirectoryServices.StandIn
         /// <summary>"host", "host:port" or "LDAP://host[:port][/base]"; the port defaults to 389.</summary>
         public static Ldap Open(string address, string username, string password)
         {
-            var host = address.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) ? address.Substring(7) : address;
-            int slash = host.IndexOf('/');
-            if (slash >= 0)
-                host = host.Substring(0, slash);
+            var host = SplitPath(address)[0];
             int port = 389;
             int colon = host.LastIndexOf(':');
             if (colon >= 0)
@@ -86,9 +83,15 @@ namespace DirectoryServices.StandIn
         /// <summary>The base DN a path names after the host, if any.</summary>
         public static string PathBase(string path)
         {
+            var parts = SplitPath(path);
+            return parts.Length > 1 ? parts[1] : null;
+        }
+
+        /// <summary>The host, with its port if given, and then the base DN if the path names one.</summary>
+        private static string[] SplitPath(string path)
+        {
             var rest = path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) ? path.Substring(7) : path;
-            int slash = rest.IndexOf('/');
-            return slash >= 0 ? rest.Substring(slash + 1) : null;
+            return rest.Split(new[] { '/' }, 2);
         }
 
         public string RootAttribute(string name)
