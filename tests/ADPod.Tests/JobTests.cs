@@ -19,7 +19,7 @@ namespace ADPod.Tests
         {
             using (var server = new AccessServer())
             {
-                var dir = Paths.CopyProgram("003_UIConsole", server.Url);
+                var dir = Paths.CopyProgram("UIConsole", server.Url);
                 // script gives the console a terminal, so that ^C reaches it as Ctrl+C.
                 var start = new ProcessStartInfo("script", "-qfc \"mono UIConsole.exe\" /dev/null")
                 {
@@ -51,7 +51,7 @@ namespace ADPod.Tests
         {
             using (var server = new AccessServer())
             {
-                var dir = Paths.CopyProgram("004_UIService", server.Url);
+                var dir = Paths.CopyProgram("UIService", server.Url);
                 var lockFile = Path.Combine(dir, "service.lock");
                 var start = new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + dir + " UIService.exe") { UseShellExecute = false };
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";

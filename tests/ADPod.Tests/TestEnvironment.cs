@@ -95,7 +95,7 @@ namespace ADPod.Tests
 
         public static void Write(string accessUrl, Action<XElement, XElement> change = null, string dir = null)
         {
-            var config = XDocument.Load(Path.Combine(Paths.Root, "006_MelraviaPureAccessADPodData", "ADPod.config"));
+            var config = XDocument.Load(Path.Combine(Paths.Root, "Melravia.PureAccess.ADPod.Data", "ADPod.config"));
             var section = config.Root.Element("adpConfig");
             section.Element("pureAccess").SetAttributeValue("url", accessUrl);
             change?.Invoke(section.Element("pureAccess"), section.Element("activeDirectory"));
