@@ -93,7 +93,6 @@ namespace Melravia.PureAccess.ADPod.Core
             fullSyncManager.GroupMapping = pollResult.GroupMappings;
             fullSyncManager.UserFieldMappings = pollResult.FieldMappings;
             fullSyncManager.RunInitial();
-            fullSyncManager = null;
         }
 
         /// <summary>

@@ -174,8 +174,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 // The response is returned after the connection is disposed. Callers read its
                 // entries and its DirSync cookie from memory and must not expect a live
                 // connection.
-                var response = (SearchResponse)connection.SendRequest(request);
-                return response;
+                return (SearchResponse)connection.SendRequest(request);
             }
         }
 
@@ -333,14 +332,13 @@ namespace Melravia.PureAccess.ADPod.Data
         public IList<SearchResult> GetUsers()
         {
             var searcher = CreateSearcher();
-            SearchResultCollection searchResults = null;
             IList<SearchResult> result = new List<SearchResult>();
 
             try
             {
                 searcher.Filter = "(&(objectCategory=Person))";
 
-                using (searchResults = searcher.FindAll())
+                using (var searchResults = searcher.FindAll())
                 {
                     foreach (SearchResult searchResult in searchResults)
                     {
@@ -354,8 +352,6 @@ namespace Melravia.PureAccess.ADPod.Data
             }
             finally
             {
-                searcher = null;
-                searchResults = null;
                 Close();
             }
             return result;
@@ -376,7 +372,6 @@ namespace Melravia.PureAccess.ADPod.Data
             }
             finally
             {
-                searcher = null;
                 Close();
             }
 
@@ -391,7 +386,6 @@ namespace Melravia.PureAccess.ADPod.Data
         public IList<SearchResult> ExecuteLDAPQuery(string queryText)
         {
             var searcher = CreateSearcher();
-            SearchResultCollection searchResults = null;
             IList<SearchResult> result = new List<SearchResult>();
             try
             {
@@ -399,7 +393,7 @@ namespace Melravia.PureAccess.ADPod.Data
                 searcher.Filter = queryText;
 
                 // search the directory
-                using (searchResults = searcher.FindAll())
+                using (var searchResults = searcher.FindAll())
                 {
                     // get (set) search results
                     foreach (SearchResult searchResult in searchResults)
@@ -414,8 +408,6 @@ namespace Melravia.PureAccess.ADPod.Data
             }
             finally
             {
-                searcher = null;
-                searchResults = null;
                 Close();
             }
 
@@ -444,9 +436,7 @@ namespace Melravia.PureAccess.ADPod.Data
 
 
             searcher.Filter = "(&(objectCategory=group)(objectGUID=" + activeDirectoryGuid + "))";
-            var result = searcher.FindOne();
-
-            return result;
+            return searcher.FindOne();
         }
 
         /// <summary>
@@ -520,13 +510,11 @@ namespace Melravia.PureAccess.ADPod.Data
             var serverPort = !string.IsNullOrEmpty(localConfigDao.LocalConfig.ADPort) ? ":" + localConfigDao.LocalConfig.ADPort : string.Empty;
 
             // Establish context
-            var context = new PrincipalContext(
+            return new PrincipalContext(
                 ContextType.Domain,
                 serverIPs[0] + serverPort,
                 localConfigDao.LocalConfig.ADUsername,
                 localConfigDao.LocalConfig.ADPassword);
-
-            return context;
         }
 
         /// <summary>
@@ -536,8 +524,7 @@ namespace Melravia.PureAccess.ADPod.Data
         private DirectorySearcher CreateSearcher()
         {
             entry = new DirectoryEntry("LDAP://" + localConfigDao.LocalConfig.ADDomain, localConfigDao.LocalConfig.ADUsername, localConfigDao.LocalConfig.ADPassword, AuthenticationTypes.ServerBind);
-            var searcher = new DirectorySearcher(entry) { PageSize = 500 };
-            return searcher;
+            return new DirectorySearcher(entry) { PageSize = 500 };
         }
 
         private DirectoryEntry CreateDirectoryEntry()
@@ -572,12 +559,10 @@ namespace Melravia.PureAccess.ADPod.Data
             var serverPort = !string.IsNullOrEmpty(localConfigDao.LocalConfig.ADPort) ? ":" + localConfigDao.LocalConfig.ADPort : string.Empty;
 
             // Establish context
-            var context = new DirectoryContext(DirectoryContextType.DirectoryServer,
+            return new DirectoryContext(DirectoryContextType.DirectoryServer,
                                                 serverIPs[0] + serverPort,
                                                 localConfigDao.LocalConfig.ADUsername,
                                                 localConfigDao.LocalConfig.ADPassword);
-
-            return context;
         }
 
         private string BuildBaseDn(string domain)

@@ -440,13 +440,10 @@ namespace Melravia.PureAccess.ADPod.Data
 
         private bool IsResponseSuccess(IRestResponse response)
         {
-            var isSuccess = false;
             // A call counts as successful when there is no transport exception, the status is 2xx
             // and the body does not contain the exact text "success":false. A null Content would
             // throw here.
-            if (response.ErrorException == null && response.IsSuccessful && !response.Content.Contains("\"success\":false"))
-                isSuccess = true;
-            return isSuccess;
+            return response.ErrorException == null && response.IsSuccessful && !response.Content.Contains("\"success\":false");
 
         }
 
@@ -475,11 +472,7 @@ namespace Melravia.PureAccess.ADPod.Data
         {
             // A new client is built for every call, so changes to the URL or credentials in
             // LocalConfig apply to the next request.
-            var client = BuildClient();
-
-            var response = client.Execute(request);
-
-            return response;
+            return BuildClient().Execute(request);
         }
 
         private RestClient BuildClient()

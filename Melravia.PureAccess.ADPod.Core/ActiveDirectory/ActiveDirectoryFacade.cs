@@ -31,8 +31,7 @@ namespace Melravia.PureAccess.ADPod.Core.ActiveDirectory
 
         public ADConnectionTestResult TestHostOrIpConnection()
         {
-            var result = activeDirectoryService.TestHostOrIpConnection();
-            return result;
+            return activeDirectoryService.TestHostOrIpConnection();
         }
 
         /// <summary>
@@ -40,8 +39,7 @@ namespace Melravia.PureAccess.ADPod.Core.ActiveDirectory
         /// </summary>
         public ADGroupsResult GetADGroupsResult(bool usePrincipalContext)
         {
-            var result = activeDirectoryService.GetAllGroups(usePrincipalContext);
-            return result;
+            return activeDirectoryService.GetAllGroups(usePrincipalContext);
         }
 
         /// <summary>

@@ -131,9 +131,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
         {
             List<string> attributes = new List<string>();
             attributes.Add("dn");
-            SearchResponse response = activeDirectoryDao.GetChangesFromAD(attributes.ToArray(), searchDeltaToken);
-
-            return response;
+            return activeDirectoryDao.GetChangesFromAD(attributes.ToArray(), searchDeltaToken);
         }
 
         /// <summary>
@@ -208,7 +206,6 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
                 foreach (System.DirectoryServices.ActiveDirectory.ActiveDirectorySchemaProperty entry in adSchemaAttributes)
                     attributes.Add(entry.Name);
             }
-            adSchemaAttributes = null;
             return attributes;
         }
 
@@ -260,7 +257,7 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
 
                 if (result.ADGroupGUID != null)
                 {
-                    LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID=" + result.ADGroupGUID.ToString());
+                    LogUtil.Info("ActiveDirectoryService_GetAllUsersFromMappedGroups result.ADGroupGUID=" + result.ADGroupGUID);
                 }
                 else
                 {
@@ -287,14 +284,12 @@ namespace Melravia.PureAccess.ADPod.Service.ActiveDirectory
 
         public IList<SearchResult> GetAllUsersForFullSync()
         {
-            var users = activeDirectoryDao.GetUsers();
-            return users;
+            return activeDirectoryDao.GetUsers();
         }
 
         public IList<SearchResult> ExecuteLDAPQuery(string queryText)
         {
-            var results = activeDirectoryDao.ExecuteLDAPQuery(queryText);
-            return results;
+            return activeDirectoryDao.ExecuteLDAPQuery(queryText);
         }
     }
 }

@@ -47,29 +47,24 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
 
         public IRestResponse UpdateConfig()
         {
-            var result = pureAccessDao.UpdateConfig();
-            return result;
+            return pureAccessDao.UpdateConfig();
         }
 
         public IRestResponse UpdateFields()
         {
-            var result = pureAccessDao.UpdateFields();
-            return result;
+            return pureAccessDao.UpdateFields();
         }
 
         public IRestResponse UpdateGroups()
         {
-            var result = pureAccessDao.UpdateGroups();
-            return result;
+            return pureAccessDao.UpdateGroups();
         }
 
         public Tenant GetTenant()
         {
             var response = pureAccessDao.GetTenant();
             var deserializer = new JsonDeserializer();
-            var output = deserializer.Deserialize<Tenant>(response);
-
-            return output;
+            return deserializer.Deserialize<Tenant>(response);
         }
 
         public ADConfiguration GetADConfiguration(long tenantId)
@@ -198,15 +193,13 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         public ADFieldMapping GetFieldMapping(long tenantId)
         {
             var response = pureAccessDao.GetFieldMapping(tenantId);
-            var deserializer = new JsonDeserializer();
             // The mapping content carries arrays as quoted, escaped strings. These replacements
             // turn "[...]" back into raw arrays and drop all backslashes, so any backslash inside
             // a real value is lost too.
             string content = response.Content.Replace("\"[", "[");
             content = content.Replace("]\"", "]");
             content = content.Replace("\\", "");
-            var output = Newtonsoft.Json.JsonConvert.DeserializeObject<ADFieldMapping>(content);
-            return output;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<ADFieldMapping>(content);
         }
         /// <summary>
         /// Same as GetFieldMapping.
@@ -214,13 +207,10 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         public ADFieldMapping GetFieldMappingTest(long tenantId)
         {
             var response = pureAccessDao.GetFieldMapping(tenantId);
-            var deserializer = new JsonDeserializer();
             string content = response.Content.Replace("\"[", "[");
             content = content.Replace("]\"", "]");
             content = content.Replace("\\", "");
-            var output =  Newtonsoft.Json.JsonConvert.DeserializeObject<ADFieldMapping>(content);
-
-            return output;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<ADFieldMapping>(content);
         }
 
         public ADGroupMapping GetGroupMapping(long tenantId)
@@ -229,8 +219,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
             string content = response.Content.Replace("\"[", "[");
             content = content.Replace("]\"", "]");
             content = content.Replace("\\", "");
-            var output = Newtonsoft.Json.JsonConvert.DeserializeObject<ADGroupMapping>(content);
-            return output;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<ADGroupMapping>(content);
         }
 
         /// <summary>
@@ -270,8 +259,7 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
 
         public IRestResponse SendMessageToPureAccess(string message)
         {
-            var response = pureAccessDao.SendMessageToPureAccess(message);
-            return response;
+            return pureAccessDao.SendMessageToPureAccess(message);
         }
 
     }

@@ -52,7 +52,7 @@ namespace Melravia.PureAccess.ADPod.Service.Translation
                 {
                     CommonName = group.Name.ToString(),
                     DistinguishedName = group.DistinguishedName.ToString(),
-                    Name = string.IsNullOrEmpty(group.DisplayName) ? group.Name :  group.DisplayName.ToString(),
+                    Name = string.IsNullOrEmpty(group.DisplayName) ? group.Name : group.DisplayName,
                     GUID = group.Guid.Value
                 };
 
