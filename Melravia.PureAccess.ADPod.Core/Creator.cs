@@ -8,7 +8,6 @@ using Melravia.PureAccess.ADPod.Service.ActiveDirectory;
 using System.Security.Cryptography;
 using Util.Security;
 using Melravia.PureAccess.ADPod.Service.Translation;
-using ADGroupTranslator = Melravia.PureAccess.ADPod.Service.Translation.ADGroupTranslator;
 using Melravia.PureAccess.ADPod.Core.ActiveDirectory;
 #endregion
 

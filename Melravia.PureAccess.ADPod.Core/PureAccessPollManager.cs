@@ -4,7 +4,6 @@ using Melravia.PureAccess.ADPod.Core.PureAccess;
 using Melravia.PureAccess.ADPod.Core.ActiveDirectory;
 using Melravia.PureAccess.ADPod.Data;
 using System.Linq;
-using ADFieldMapping = Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
 
 namespace Melravia.PureAccess.ADPod.Core
 {

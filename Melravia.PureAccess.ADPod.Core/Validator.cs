@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Melravia.PureAccess.ADPod.Common;
 using Melravia.PureAccess.ADPod.Entity.PureAccess;
-using ADGroupMapping = Melravia.PureAccess.ADPod.Entity.PureAccess.ADGroupMapping;
-using ADFieldMapping = Melravia.PureAccess.ADPod.Entity.PureAccess.ADFieldMapping;
 
 namespace Melravia.PureAccess.ADPod.Core
 {

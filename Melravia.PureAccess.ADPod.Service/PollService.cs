@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Melravia.PureAccess.ADPod.Entity;
 
 namespace Melravia.PureAccess.ADPod.Service
@@ -12,10 +11,7 @@ namespace Melravia.PureAccess.ADPod.Service
     {
         public static void Poll(int pollInterval, Action lambda)
         {
-            foreach (int h in Enumerable.Range(0 ,1))
-            {
-                lambda();
-            }
+            lambda();
         }
     }
 }
