@@ -76,28 +76,28 @@ namespace Melravia.PureAccess.ADPod.Data
             string appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap { ExeConfigFilename = appPath + "\\ADPod.config" };
             System.Configuration.Configuration commandConfig = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
-            AppConfigEntity Doc = (AppConfigEntity)commandConfig.GetSection("adpConfig");
+            AppConfigEntity config = (AppConfigEntity)commandConfig.GetSection("adpConfig");
 
-            Doc.PureAccessConfig.Username = LocalConfig.PAUsername;
+            config.PureAccessConfig.Username = LocalConfig.PAUsername;
             // Passwords are encoded again on the way out, so the file never holds the decoded
             // value that LocalConfig carries.
-            Doc.PureAccessConfig.Password = Security.Encode(LocalConfig.PAPassword);
-            Doc.PureAccessConfig.Url = LocalConfig.PAUrl;
+            config.PureAccessConfig.Password = Security.Encode(LocalConfig.PAPassword);
+            config.PureAccessConfig.Url = LocalConfig.PAUrl;
 
-            Doc.ActiveDirectoryConfig.Username = LocalConfig.ADUsername;
-            Doc.ActiveDirectoryConfig.Password = Security.Encode(LocalConfig.ADPassword);
-            Doc.ActiveDirectoryConfig.Domain = LocalConfig.ADDomain;
-            Doc.ActiveDirectoryConfig.DeltaSearchToken = LocalConfig.ADDeltaSearchToken;
-            Doc.ActiveDirectoryConfig.IpAddress = LocalConfig.ADIpAddress;
-            Doc.ActiveDirectoryConfig.Hostname = LocalConfig.ADHostname;
-            Doc.ActiveDirectoryConfig.NextPollTime = LocalConfig.NextPollTime;
-            Doc.ActiveDirectoryConfig.NextFullSync = LocalConfig.NextFullSync;
-            Doc.ActiveDirectoryConfig.AllGroupsQuery = LocalConfig.ADAllGroupsQuery;
-            Doc.ActiveDirectoryConfig.UsePrincipalContext = LocalConfig.UsePrincipalContext;
-            Doc.ActiveDirectoryConfig.ADPort = LocalConfig.ADPort;
-            Doc.ActiveDirectoryConfig.PartialSyncServer = LocalConfig.PartialSyncServer;
-            Doc.ActiveDirectoryConfig.PartialSyncRoot = LocalConfig.PartialSyncRoot;
-            Doc.ActiveDirectoryConfig.SearchSubGroupsForUsers = LocalConfig.SearchSubGroupsForUsers;
+            config.ActiveDirectoryConfig.Username = LocalConfig.ADUsername;
+            config.ActiveDirectoryConfig.Password = Security.Encode(LocalConfig.ADPassword);
+            config.ActiveDirectoryConfig.Domain = LocalConfig.ADDomain;
+            config.ActiveDirectoryConfig.DeltaSearchToken = LocalConfig.ADDeltaSearchToken;
+            config.ActiveDirectoryConfig.IpAddress = LocalConfig.ADIpAddress;
+            config.ActiveDirectoryConfig.Hostname = LocalConfig.ADHostname;
+            config.ActiveDirectoryConfig.NextPollTime = LocalConfig.NextPollTime;
+            config.ActiveDirectoryConfig.NextFullSync = LocalConfig.NextFullSync;
+            config.ActiveDirectoryConfig.AllGroupsQuery = LocalConfig.ADAllGroupsQuery;
+            config.ActiveDirectoryConfig.UsePrincipalContext = LocalConfig.UsePrincipalContext;
+            config.ActiveDirectoryConfig.ADPort = LocalConfig.ADPort;
+            config.ActiveDirectoryConfig.PartialSyncServer = LocalConfig.PartialSyncServer;
+            config.ActiveDirectoryConfig.PartialSyncRoot = LocalConfig.PartialSyncRoot;
+            config.ActiveDirectoryConfig.SearchSubGroupsForUsers = LocalConfig.SearchSubGroupsForUsers;
 
             // Modified mode writes only the properties that changed since the file was opened.
             commandConfig.Save(ConfigurationSaveMode.Modified);

@@ -169,9 +169,9 @@ namespace Melravia.PureAccess.ADPod.Service.PureAccess
         private IRestResponse SyncADGroupsWithPureAccess(List<Dictionary<string, string>> groupNamesChunk, long tenantId, bool isFirstGroupChunk)
         {
             var serializer = new JsonSerializer();
-            var json_users = serializer.Serialize(groupNamesChunk);
+            var json_groups = serializer.Serialize(groupNamesChunk);
                 
-            return pureAccessDao.SaveAdGroups(json_users, tenantId,isFirstGroupChunk);
+            return pureAccessDao.SaveAdGroups(json_groups, tenantId,isFirstGroupChunk);
         }
 
         public IRestResponse SaveADFields(IList<string> attributes, long tenantId)
