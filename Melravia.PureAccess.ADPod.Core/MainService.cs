@@ -31,7 +31,7 @@ namespace Melravia.PureAccess.ADPod.Core
         /// <summary>
         /// Hours, used when the access system reports no interval greater than zero.
         /// </summary>
-        private const int DEFAULT_FULL_SYNC_INTERVAL = 24;
+        internal const int DEFAULT_FULL_SYNC_INTERVAL = 24;
 
         volatile bool _on = true;
         #endregion VARIABLES

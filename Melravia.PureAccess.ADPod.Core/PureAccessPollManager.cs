@@ -75,7 +75,7 @@ namespace Melravia.PureAccess.ADPod.Core
                 // Defaults of 5 and 24 apply when the value is zero or negative; these are changed
                 // only in memory, because SaveLocalConfig is not called here.
                 localConfigManager.LocalConfig.PollInterval = (pollResult.Configuration.Result.PollInterval > 0) ? pollResult.Configuration.Result.PollInterval : 5;
-                localConfigManager.LocalConfig.SynchInterval = (pollResult.Configuration.Result.SynchInterval > 0) ? pollResult.Configuration.Result.SynchInterval : 24;
+                localConfigManager.LocalConfig.SynchInterval = (pollResult.Configuration.Result.SynchInterval > 0) ? pollResult.Configuration.Result.SynchInterval : MainService.DEFAULT_FULL_SYNC_INTERVAL;
             }
 
             return pollResult;
